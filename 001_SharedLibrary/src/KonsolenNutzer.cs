@@ -34,3 +34,45 @@ public sealed record KonsolenNutzer(uint Sitzung, string Konto, string Name, str
         return trennung >= 0 && trennung < konto.Length - 1 ? konto[(trennung + 1)..] : konto;
     }
 }
+
+public interface IKonsolenNutzerErmittlung
+{
+    KonsolenNutzer Ermittle();
+    KonsolenNutzer ErmittleMitGeladenemProfil();
+    string ErmittleSid();
+}
+
+public interface IKonsolenNutzerQuelle
+{
+    QuellenAntwort Lies();
+}
+
+public interface IProfilPruefung
+{
+    /// <summary>
+    /// Takes a SID string such as ErmittleSid returns.
+    /// </summary>
+    bool HiveGeladen(string sid);
+}
+
+/// <summary>
+/// The positive values match the Win32 error codes of the same meaning. The negative ones are
+/// local and cannot collide with them.
+/// </summary>
+public static class KonsolenNutzerFehler
+{
+    public const int Ausnahme = -1;
+    public const int Namensuebersetzung = -2;
+    public const int OhneSid = -3;
+    public const int Intern = -4;
+    public const int ZugriffVerweigert = 5;
+    public const int KeinToken = 1008;
+    public const int PrivilegFehlt = 1314;
+}
+
+public enum SitzungszustandQuelle
+{
+    Sitzungsinformation,
+    Sitzungsaufzaehlung,
+    Unbekannt,
+}

@@ -10,36 +10,6 @@ namespace SharedLibrary
         Sent,
     }
 
-    /// <summary>
-    /// Numeric values follow declaration order. If they are stored as numbers, add members only at
-    /// the end.
-    /// </summary>
-    public enum ReportCategory
-    {
-        Screen,
-        Keyboard,
-        Mouse,
-        DoesNotStart,
-        Network,
-        Software,
-        Audio,
-        Printer,
-        Other,
-        Lighting,
-        Heating,
-        WindowsDoors,
-        Furniture,
-        Sanitary,
-        Electrical,
-        PowerOutlet,
-    }
-
-    public enum ReportKind
-    {
-        It,
-        Facility,
-    }
-
     public enum ReportMailTarget
     {
         Internal,

@@ -31,16 +31,4 @@ namespace SharedLibrary
         Automatic,
         Manual,
     }
-
-    public enum VorlagenAblehnung
-    {
-        Keine,
-        NurAdminsSchulvorlagen,
-        NameTraegtSchulvorlage,
-        NameTraegtAndereLehrkraft,
-        KeinRecht,
-        NichtGefunden,
-        KeineIdentitaet,
-        AlteKonsole,
-    }
 }
