@@ -40,6 +40,16 @@ public sealed class TempOrdner : IDisposable
         return pfad;
     }
 
+    /// <summary>Zufällige, also kaum packbare Bytes.</summary>
+    public string Zufall(string relativ, int bytes)
+    {
+        var daten = new byte[bytes];
+        new Random(bytes).NextBytes(daten);
+        var pfad = Datei(relativ, 0);
+        File.WriteAllBytes(pfad, daten);
+        return pfad;
+    }
+
     public string Unterordner(string relativ) => Directory.CreateDirectory(Path.Combine(Pfad, relativ)).FullName;
 
     public void Dispose()

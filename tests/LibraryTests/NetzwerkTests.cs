@@ -252,6 +252,7 @@ public sealed class ServerClientTests : IDisposable
     public async Task Zweite_Verbindung_mit_gleicher_MAC_schliesst_die_erste()
     {
         var angemeldet = new List<Guid>();
+        var ersteDa = Signal<bool>();
         var zweiteDa = Signal<bool>();
         var getrennt = Signal<Guid>();
         var (server, port) = StarteServer(s =>
@@ -261,7 +262,7 @@ public sealed class ServerClientTests : IDisposable
                 lock (angemeldet)
                 {
                     angemeldet.Add(id);
-                    if (angemeldet.Count == 2) zweiteDa.TrySetResult(true);
+                    (angemeldet.Count == 1 ? ersteDa : zweiteDa).TrySetResult(true);
                 }
                 return Task.CompletedTask;
             };
@@ -269,11 +270,9 @@ public sealed class ServerClientTests : IDisposable
         });
         using var ersterStopp = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
         var ersterGetrennt = Signal<bool>();
-        var ersterVerbunden = Signal<bool>();
-        _ = Verbinde(NeuerClient(port), ersterStopp.Token,
-            () => { ersterVerbunden.TrySetResult(true); return Task.CompletedTask; },
+        _ = Verbinde(NeuerClient(port), ersterStopp.Token, null,
             _ => { ersterStopp.Cancel(); ersterGetrennt.TrySetResult(true); });
-        await ersterVerbunden.Task.WaitAsync(Netz.Frist);
+        await ersteDa.Task.WaitAsync(Netz.Frist);
 
         _ = Verbinde(NeuerClient(port), _cts.Token);
         await zweiteDa.Task.WaitAsync(Netz.Frist);
@@ -297,13 +296,16 @@ public sealed class ServerClientTests : IDisposable
         await Bis(() => Volatile.Read(ref wiederholt) >= 2);
         Assert.False(client.IsConnected);
 
-        var (server, _) = StarteServer(port: port);
+        var angemeldet = new SemaphoreSlim(0);
+        var (server, _) = StarteServer(s => s.ConnectionEstablishedEvent += (id, c) => { angemeldet.Release(); return Task.CompletedTask; }, port);
         Assert.True(await verbunden.WaitAsync(Netz.Frist));
+        Assert.True(await angemeldet.WaitAsync(Netz.Frist));
 
         server.Stop();
         Assert.True(await getrennt.WaitAsync(Netz.Frist));
         _ = server.StartServerAsync("127.0.0.1", port, PfxPfad, "pw", _cts.Token);
         Assert.True(await verbunden.WaitAsync(Netz.Frist));
+        Assert.True(await angemeldet.WaitAsync(Netz.Frist));
         Assert.True(client.IsConnected);
     }
 
