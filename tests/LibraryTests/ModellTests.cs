@@ -297,7 +297,7 @@ public class OpCodeTests
     public void Mindestversionen_und_echte_Modifikatoren()
     {
         Assert.Equal("1.6.4.3", OpCodeMinVersions.For(OpCodesList.TeacherPresets));
-        Assert.Equal("1.6.3.4", OpCodeMinVersions.For(OpCodesList.ServerVollVersion));
+        Assert.Equal("1.6.3.4", OpCodeMinVersions.For(OpCodesList.TestPageFeedback));
         Assert.Equal(OpCodeMinVersions.Ungegatet, OpCodeMinVersions.For(OpCodesList.Heartbeat));
 
         Assert.False(RemoteKeyProtocol.KenntEchteModifikatoren("1.6.3.9"));
