@@ -34,7 +34,8 @@ using var zertifikat = anfrage.CreateSelfSigned(DateTimeOffset.Now.AddMinutes(-5
 string pfxPfad = Path.Combine(Path.GetTempPath(), $"example-{Guid.NewGuid():N}.pfx");
 File.WriteAllBytes(pfxPfad, zertifikat.Export(X509ContentType.Pfx, kennwort));
 
-using var cts = new CancellationTokenSource();
+using var serverCts = new CancellationTokenSource();
+using var clientCts = new CancellationTokenSource();
 var server = new Server(loggerFactory.CreateLogger<Server>());
 string zipPfad = Path.Combine(Path.GetTempPath(), $"example-{Guid.NewGuid():N}.zip");
 var einsammelnFertig = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -89,7 +90,7 @@ server.OpCodeReceivedEvent += async (opCode, messageId, clientId, verbindung, to
             break;
     }
 };
-var serverTask = server.StartServerAsync("127.0.0.1", port, pfxPfad, kennwort, cts.Token);
+var serverTask = server.StartServerAsync("127.0.0.1", port, pfxPfad, kennwort, serverCts.Token);
 
 var client = new Client(loggerFactory.CreateLogger<Client>(), new TcpClientWrapper()) { IP = "127.0.0.1", Port = port };
 var verbunden = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -102,7 +103,7 @@ client.OpCodeReceivedEvent += async (leser, opCode, messageId, token) =>
         rueckmeldung.TrySetResult();
     }
 };
-var clientTask = client.ConnectAsync("Beispiel-Konsole", cts.Token,
+var clientTask = client.ConnectAsync("Beispiel-Konsole", clientCts.Token,
     () => { verbunden.TrySetResult(); return Task.CompletedTask; }, null, null, "Console",
     (sender, cert, chain, fehler) => cert != null && cert.GetCertHashString() == zertifikat.GetCertHashString(),
     200, 500);
@@ -132,9 +133,12 @@ catch (TimeoutException)
 }
 finally
 {
-    cts.Cancel();
+    // Erst den Client trennen, dann den Server anhalten.
+    clientCts.Cancel();
+    try { await clientTask; } catch (Exception) { }
     server.Stop();
-    try { await Task.WhenAll(serverTask, clientTask); } catch (Exception) { }
+    serverCts.Cancel();
+    try { await serverTask; } catch (Exception) { }
     File.Delete(pfxPfad);
     File.Delete(zipPfad);
 }
