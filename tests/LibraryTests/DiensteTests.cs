@@ -338,9 +338,7 @@ public class PeriodicJobTests
 
         job.Start();
         job.Start();
-        var ende = DateTime.UtcNow + Netz.Frist;
-        while (Volatile.Read(ref laeufe) < 3 && DateTime.UtcNow < ende)
-            await Task.Delay(10);
+        await Netz.Bis(() => Volatile.Read(ref laeufe) >= 3);
         job.Stop();
         await Task.Delay(100);
         int nachStop = Volatile.Read(ref laeufe);

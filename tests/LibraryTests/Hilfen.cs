@@ -32,20 +32,21 @@ public sealed class TempOrdner : IDisposable
 {
     public string Pfad { get; } = Directory.CreateTempSubdirectory("libtests-").FullName;
 
-    public string Datei(string relativ, int bytes, byte wert = 1)
-    {
-        var pfad = Path.Combine(Pfad, relativ);
-        Directory.CreateDirectory(Path.GetDirectoryName(pfad)!);
-        File.WriteAllBytes(pfad, Enumerable.Repeat(wert, bytes).ToArray());
-        return pfad;
-    }
+    public string Datei(string relativ, int bytes, byte wert = 1) =>
+        Schreibe(relativ, Enumerable.Repeat(wert, bytes).ToArray());
 
     /// <summary>Zufällige, also kaum packbare Bytes.</summary>
     public string Zufall(string relativ, int bytes)
     {
         var daten = new byte[bytes];
         new Random(bytes).NextBytes(daten);
-        var pfad = Datei(relativ, 0);
+        return Schreibe(relativ, daten);
+    }
+
+    private string Schreibe(string relativ, byte[] daten)
+    {
+        var pfad = Path.Combine(Pfad, relativ);
+        Directory.CreateDirectory(Path.GetDirectoryName(pfad)!);
         File.WriteAllBytes(pfad, daten);
         return pfad;
     }
@@ -81,4 +82,13 @@ public static class Netz
     }
 
     public static readonly TimeSpan Frist = TimeSpan.FromSeconds(10);
+
+    /// <summary>Wartet höchstens <see cref="Frist"/>, bis die Bedingung gilt.</summary>
+    public static async Task Bis(Func<bool> bedingung)
+    {
+        var ende = DateTime.UtcNow + Frist;
+        while (!bedingung() && DateTime.UtcNow < ende)
+            await Task.Delay(20);
+        Assert.True(bedingung());
+    }
 }

@@ -133,14 +133,6 @@ public sealed class ServerClientTests : IDisposable
         return builder.Build();
     }
 
-    private static async Task Bis(Func<bool> bedingung)
-    {
-        var ende = DateTime.UtcNow + Netz.Frist;
-        while (!bedingung() && DateTime.UtcNow < ende)
-            await Task.Delay(20);
-        Assert.True(bedingung());
-    }
-
     [Fact]
     public async Task Client_verbindet_sich_ueber_TLS_und_meldet_sich_an()
     {
@@ -293,7 +285,7 @@ public sealed class ServerClientTests : IDisposable
         _ = Verbinde(client, _cts.Token, () => { verbunden.Release(); return Task.CompletedTask; },
             _ => getrennt.Release(), () => Interlocked.Increment(ref wiederholt));
 
-        await Bis(() => Volatile.Read(ref wiederholt) >= 2);
+        await Netz.Bis(() => Volatile.Read(ref wiederholt) >= 2);
         Assert.False(client.IsConnected);
 
         var angemeldet = new SemaphoreSlim(0);
@@ -379,7 +371,7 @@ public sealed class ServerClientTests : IDisposable
         _ = Verbinde(mit, _cts.Token);
 
         await mitZertifikatDa.Task.WaitAsync(Netz.Frist);
-        await Bis(() => Volatile.Read(ref ohneVersuche) >= 3);
+        await Netz.Bis(() => Volatile.Read(ref ohneVersuche) >= 3);
         lock (angemeldet) Assert.Equal(["AA:BB:CC:00:00:01"], angemeldet);
         Assert.False(ohne.IsConnected);
     }
@@ -403,6 +395,6 @@ public sealed class ServerClientTests : IDisposable
 
         await serverGetrennt.Task.WaitAsync(Netz.Frist);
         await clientGetrennt.Task.WaitAsync(Netz.Frist);
-        await Bis(() => server.Connections.IsEmpty);
+        await Netz.Bis(() => server.Connections.IsEmpty);
     }
 }
