@@ -110,7 +110,7 @@ namespace SharedLibrary
         {
             // One failing file does not stop the rest; it only raises the error count. If listing
             // a folder throws, that folder counts as one error and its remaining entries are not
-            // visited. Ignored files are not counted at all.
+            // visited. Ignored files and links in the source are not counted at all.
             int kopiert = 0, vorhanden = 0, fehler = 0;
             try
             {
@@ -119,6 +119,12 @@ namespace SharedLibrary
                 foreach (string file in Directory.GetFiles(source))
                 {
                     if (ShouldIgnoreFile(file)) continue;
+                    // Links in der Quelle werden nicht verfolgt, wie in CopyDirectoryAsync.
+                    if (SichereDateiAufzaehlung.IstLink(file))
+                    {
+                        logger.LogWarning("Übersprungen: {Datei} ist ein Link und keine echte Datei.", file);
+                        continue;
+                    }
                     string ziel = Path.Combine(target, Path.GetFileName(file));
                     try
                     {
@@ -142,6 +148,13 @@ namespace SharedLibrary
 
                 foreach (string directory in Directory.GetDirectories(source))
                 {
+                    // Junctions/Symlinks der Quelle werden nicht betreten, sonst kaeme fremder Inhalt
+                    // mit und ein Link auf einen Vorfahren liefe endlos.
+                    if (SichereDateiAufzaehlung.IstLink(directory))
+                    {
+                        logger.LogWarning("Übersprungen: {Ordner} ist eine Verzeichnisverbindung und kein echter Ordner.", directory);
+                        continue;
+                    }
                     string ziel = Path.Combine(target, Path.GetFileName(directory));
                     // A target folder that is a reparse point is not written through and counts as
                     // an error.

@@ -201,7 +201,8 @@ namespace SharedLibrary
 
         public static async Task CopyFileAsync(string source, string target)
         {
-            using var sourceStream = new FileStream(source, FileMode.Open);
+            // Read access only, so read-only files and files open for writing elsewhere can be copied.
+            using var sourceStream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // FileMode.Create truncates an existing file, so a longer old target keeps no trailing
             // bytes.
             using var destinationStream = new FileStream(target, FileMode.Create);

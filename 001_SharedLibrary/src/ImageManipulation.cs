@@ -187,7 +187,8 @@ namespace SharedLibrary
                     // An image from FromStream needs its stream to stay open, so it is copied into
                     // a new Bitmap before the stream is disposed. Invalid bytes throw, and off
                     // Windows the result is null.
-                    Bitmap bitmap = new(Image.FromStream(memoryStream));
+                    using Image image = Image.FromStream(memoryStream);
+                    Bitmap bitmap = new(image);
                     return bitmap;
                 }
             }

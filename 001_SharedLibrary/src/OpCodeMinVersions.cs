@@ -54,6 +54,7 @@ public static class OpCodeMinVersions
         1043 => Meldesystem,
         1044 => Meldesystem,
         1045 => Meldesystem,
+        1046 => Meldesystem,
 
         _ => Ungegatet
     };

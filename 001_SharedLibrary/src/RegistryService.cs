@@ -35,7 +35,7 @@ namespace SharedLibrary
                 try
                 {
                     // This only tests that the key exists; regedit does the actual export.
-                    RegistryKey? key = Registry.LocalMachine.OpenSubKey(path);
+                    using RegistryKey? key = Registry.LocalMachine.OpenSubKey(path);
                     if (key == null)
                     {
                         _logger.LogInformation($"The key \"{path}\" does not exist.");
@@ -43,8 +43,9 @@ namespace SharedLibrary
                     }
 
                     // path is relative to the hive, e.g. path SOFTWARE\Foo becomes the argument
-                    // HKEY_LOCAL_MACHINE\SOFTWARE\Foo.
-                    return ExecuteCommand($"regedit /e \"{savePath}\" \"HKEY_LOCAL_MACHINE\\{path}\"");
+                    // HKEY_LOCAL_MACHINE\SOFTWARE\Foo. regedit is a window program, so start /wait
+                    // makes cmd wait for it and take its exit code.
+                    return ExecuteCommand($"start \"\" /wait regedit /e \"{savePath}\" \"HKEY_LOCAL_MACHINE\\{path}\"");
                 }
                 catch (Exception)
                 {
@@ -64,7 +65,7 @@ namespace SharedLibrary
             {
                 try
                 {
-                    return ExecuteCommand($"regedit /s \"{filePath}\"");
+                    return ExecuteCommand($"start \"\" /wait regedit /s \"{filePath}\"");
                 }
                 catch (Exception)
                 {
@@ -337,7 +338,7 @@ namespace SharedLibrary
 
         /// <summary>
         /// Feeds the command to cmd.exe through standard input rather than as an argument. Returns
-        /// false when anything was written to stderr or the exit code is non-zero.
+        /// false when anything was written to stderr or the command's exit code is non-zero.
         /// </summary>
         private bool ExecuteCommand(string command)
         {
@@ -360,7 +361,7 @@ namespace SharedLibrary
                     if (sw.BaseStream.CanWrite)
                     {
                         sw.WriteLine(command);
-                        sw.WriteLine("exit");
+                        sw.WriteLine("exit %ERRORLEVEL%");
                     }
                 }
 
@@ -372,7 +373,7 @@ namespace SharedLibrary
                 // Any stderr text counts as failure, even when the exit code is 0.
                 if (!string.IsNullOrEmpty(errorOutput) || proc.ExitCode != 0)
                 {
-                    _logger.LogError(errorOutput, "Error while executing command \"" + command + "\"!");
+                    _logger.LogError("Error while executing command \"{Command}\"! {Error}", command, errorOutput);
                     return false;
                 }
                 _logger.LogInformation("Command executed successfully. Output: " + output);

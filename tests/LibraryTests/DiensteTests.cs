@@ -93,6 +93,9 @@ public sealed class KopierTests : IDisposable
     public async Task KopiereFehlendeAsync_kopiert_nur_Fehlendes()
     {
         var quelle = Quelle();
+        _tmp.Datei("fremd/geheim.txt", 7);
+        Directory.CreateSymbolicLink(Path.Combine(quelle, "ordnerlink"), Path.Combine(_tmp.Pfad, "fremd"));
+        File.CreateSymbolicLink(Path.Combine(quelle, "link.txt"), Path.Combine(_tmp.Pfad, "fremd", "geheim.txt"));
         var ziel = _tmp.Unterordner("ziel");
         File.WriteAllText(Path.Combine(ziel, "a.txt"), "eigene Fassung");
 
@@ -102,6 +105,8 @@ public sealed class KopierTests : IDisposable
         Assert.Equal("eigene Fassung", File.ReadAllText(Path.Combine(ziel, "a.txt")));
         Assert.Equal(20, new FileInfo(Path.Combine(ziel, "sub", "b.txt")).Length);
         Assert.False(File.Exists(Path.Combine(ziel, "~$c.docx")));
+        Assert.False(Directory.Exists(Path.Combine(ziel, "ordnerlink")));
+        Assert.False(File.Exists(Path.Combine(ziel, "link.txt")));
     }
 }
 
