@@ -459,7 +459,7 @@ public class Server : IServer
     {
         foreach (var kvp in dictionary)
         {
-            if (kvp.Value.MacAddress.Equals(macAddress, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(kvp.Value.MacAddress, macAddress, StringComparison.OrdinalIgnoreCase))
             {
                 return kvp;
             }

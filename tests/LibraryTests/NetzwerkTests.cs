@@ -49,6 +49,7 @@ public class PaketTests
         builder.WriteOpCode(7);
         byte[] paket = builder.Build();
 
+        Assert.Equal(id, builder.MessageID);
         Assert.Equal(20, paket.Length);
         var reader = new PacketReader(new MemoryStream(paket));
         Assert.Equal(id, await reader.ReadMessageIdAsync(default));
@@ -272,6 +273,18 @@ public sealed class ServerClientTests : IDisposable
         Assert.Equal(angemeldet[0], await getrennt.Task.WaitAsync(Netz.Frist));
         await ersterGetrennt.Task.WaitAsync(Netz.Frist);
         Assert.Equal([angemeldet[1]], server.Connections.Keys);
+    }
+
+    [Fact]
+    public void Verbindung_ohne_MAC_stoert_die_Suche_nach_einer_MAC_nicht()
+    {
+        var verbindungen = new System.Collections.Concurrent.ConcurrentDictionary<Guid, IConnection>();
+        verbindungen[Guid.NewGuid()] = new Connection(Stream.Null, new TcpConnectionLifetime(new TcpClient())) { MacAddress = null! };
+        var mitMac = new Connection(Stream.Null, new TcpConnectionLifetime(new TcpClient())) { MacAddress = "AA:BB:CC:00:00:01" };
+        verbindungen[Guid.NewGuid()] = mitMac;
+
+        Assert.Same(mitMac, Server.FindEntryByMacAddress(verbindungen, "aa:bb:cc:00:00:01")?.Value);
+        Assert.Null(Server.FindEntryByMacAddress(verbindungen, "AA:BB:CC:00:00:02"));
     }
 
     [Fact]

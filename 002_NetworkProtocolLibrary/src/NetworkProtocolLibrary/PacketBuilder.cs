@@ -20,7 +20,8 @@ public class PacketBuilder : IDisposable, IPacketBuilder
     public void SetMessageID(Guid messageId)
     {
         // Replaces the stream so the new id is the first 16 bytes; anything written before is
-        // dropped and MessageID is left unchanged.
+        // dropped and MessageID reports the new id.
+        MessageID = messageId;
         _memoryStream = new MemoryStream();
         WriteMessageId(messageId);
     }
