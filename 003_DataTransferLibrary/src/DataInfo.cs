@@ -404,9 +404,10 @@ public class DataInfo : INotifyPropertyChanged
             if (iconDrawingFromFile == null)
                 return null;
 
-            // Disposes the icon once the PNG bytes are written.
+            // Disposes the icon and its bitmap once the PNG bytes are written.
             using (var icon = iconDrawingFromFile)
-                return ConvertBitmapToBytes(icon.ToBitmap());
+            using (var bitmap = icon.ToBitmap())
+                return ConvertBitmapToBytes(bitmap);
         }
         catch (Exception)
         {

@@ -159,11 +159,15 @@ public class ZipChunker : IDisposable
                 // be read.
                 using var originalFileStream = new FileStream(
                     filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                // An entry created before a failed copy stays in the archive, so a retry can add a
-                // second entry with the same name.
+                // The file is read whole into a temporary copy first, so the entry is created only
+                // after the last read: a failed read leaves no partial entry for a retry to double.
+                using var kopie = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite,
+                    FileShare.None, 81920, FileOptions.DeleteOnClose);
+                await originalFileStream.CopyToAsync(kopie, 81920, cancellationToken);
+                kopie.Position = 0;
                 var entry = archive.CreateEntry(entryName, CompressionLevel.Fastest);
                 using var entryStream = entry.Open();
-                await originalFileStream.CopyToAsync(entryStream, 81920, cancellationToken);
+                await kopie.CopyToAsync(entryStream, 81920, cancellationToken);
                 return true;
             }
             catch (IOException ex)

@@ -127,7 +127,7 @@ public static class ZipHelper
                     TotalBytes = totalBytes
                 });
             }
-        }, cancellationToken);
+        }, cancellationToken).ConfigureAwait(false);
     }
 
     private static async Task ExtractEntryAsync(

@@ -159,6 +159,18 @@ public sealed class ZipTests : IDisposable
     }
 
     [Fact]
+    public async Task Lesefehler_in_der_Datei_hinterlaesst_keinen_Eintrag()
+    {
+        // Lesen ab Adresse 0 des eigenen Speichers scheitert mit einem E/A-Fehler.
+        using var chunker = new ZipChunker("/proc/self/mem");
+
+        await chunker.InitializeAsync();
+
+        Assert.Equal(["/proc/self/mem"], chunker.FailedFiles);
+        Assert.Empty(Eintraege((await Bloecke(chunker)).SelectMany(b => b.Daten)));
+    }
+
+    [Fact]
     public async Task UnzipAsync_legt_Dateien_und_Ordner_an_und_meldet_100_Prozent()
     {
         var zip = Path.Combine(_tmp.Pfad, "test.zip");
@@ -178,6 +190,23 @@ public sealed class ZipTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(ziel, "leer")));
         Assert.Equal(100, fortschritt.Werte[^1].PercentComplete);
         Assert.Equal(11, fortschritt.Werte[^1].ExtractedBytes);
+
+        // Unzip blockiert einen Thread, dessen Kontext nichts mehr ausführt, solange er wartet.
+        var zweitesZiel = Path.Combine(_tmp.Pfad, "ziel2");
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockierterKontext());
+            ZipHelper.Unzip(zip, zweitesZiel);
+        }) { IsBackground = true };
+        thread.Start();
+        Assert.True(thread.Join(Netz.Frist));
+        Assert.Equal("welt!!", File.ReadAllText(Path.Combine(zweitesZiel, "sub", "b.txt")));
+    }
+
+    /// <summary>Wie ein blockierter UI-Thread: Eingereihtes läuft nie.</summary>
+    private sealed class BlockierterKontext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 
     [Fact]
