@@ -89,6 +89,9 @@ namespace ClientLibrary
         {
             // Stored for SendBasicInformationToServerAsync, which reads it on every reconnect.
             _fullName = fullName;
+            // Once stopped, senders still waiting in SendPacketAsync get an error instead of
+            // waiting for a handshake that no longer comes.
+            stoppingToken.Register(() => _handshakeReady.TrySetCanceled());
 
             // Lokaler Pipe-Pfad: kein TCP-Socket, kein SSL.
             if (UseNamedPipe)
@@ -228,8 +231,10 @@ namespace ClientLibrary
 
                 try
                 {
+                    // Identification lets the pipe server learn who the client is, but not act as
+                    // the client, whichever process holds the pipe name.
                     pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut,
-                        PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
+                        PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Identification);
                     // Waits at most 5000 ms for the pipe server; a timeout counts as a failed
                     // attempt and is retried after the delay.
                     await pipe.ConnectAsync(5000, stoppingToken);
