@@ -34,27 +34,27 @@ public static class OpCodeMinVersions
     /// </summary>
     public static string For(int opCode) => opCode switch
     {
-        3029 => ExamAndPrintFeedback,
-        2039 => Meldesystem,
+        OpCodesList.ExamResultsUploadAck => ExamAndPrintFeedback,
+        OpCodesList.PrintJobFailedToClient => Meldesystem,
 
-        1049 => Sperrzustand,
-        1050 => Testseite,
-        3031 => Testseite,
+        OpCodesList.LockStates => Sperrzustand,
+        OpCodesList.TestPageFeedback => Testseite,
+        OpCodesList.ServerVollVersion => Testseite,
 
-        1051 => Programmsperre,
-        3032 => Programmsperre,
-        1052 => Programmsperre,
-        1053 => Programmsperre,
-        3035 => Programmsperre,
+        OpCodesList.ProgramLockTemplates => Programmsperre,
+        OpCodesList.LockPrograms => Programmsperre,
+        OpCodesList.ClientsAddedToExam => Programmsperre,
+        OpCodesList.ExamSoftwareUpdated => Programmsperre,
+        OpCodesList.UpdateExamSoftwareOrder => Programmsperre,
 
-        1054 => Lehrervoreinstellungen,
+        OpCodesList.TeacherPresets => Lehrervoreinstellungen,
 
-        1041 => Meldesystem,
-        1042 => Meldesystem,
-        1043 => Meldesystem,
-        1044 => Meldesystem,
-        1045 => Meldesystem,
-        1046 => Meldesystem,
+        OpCodesList.ReportCreated => Meldesystem,
+        OpCodesList.ReportUpdated => Meldesystem,
+        OpCodesList.ReportDeleted => Meldesystem,
+        OpCodesList.ReportApproved => Meldesystem,
+        OpCodesList.ReportMailSent => Meldesystem,
+        OpCodesList.ReportMailFailed => Meldesystem,
 
         _ => Ungegatet
     };
