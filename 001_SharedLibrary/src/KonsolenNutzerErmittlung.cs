@@ -157,9 +157,9 @@ public sealed class KonsolenNutzerErmittlung : IKonsolenNutzerErmittlung
         }
         catch (Exception ausnahme)
         {
-            // Code -4 goes into the same once-only set as the source error codes, so this is
+            // Intern goes into the same once-only set as the source error codes, so this is
             // logged at most once per lifetime.
-            MeldeEinmal(-4, LogLevel.Warning, ausnahme,
+            MeldeEinmal(KonsolenNutzerFehler.Intern, LogLevel.Warning, ausnahme,
                 "Konsolennutzer nicht ermittelbar (Fehler in der Auswahl); gilt als nicht angemeldet");
 
             return default;
@@ -204,8 +204,8 @@ public sealed class KonsolenNutzerErmittlung : IKonsolenNutzerErmittlung
         }
         catch (Exception ausnahme)
         {
-            // -1 is logged by MeldeTokenFehler as an unexpected exception.
-            return QuellenAntwort.Fehler(-1, ausnahme: ausnahme);
+            // Ausnahme is logged by MeldeTokenFehler as an unexpected exception.
+            return QuellenAntwort.Fehler(KonsolenNutzerFehler.Ausnahme, ausnahme: ausnahme);
         }
     }
 
@@ -378,17 +378,17 @@ public sealed class KonsolenNutzerErmittlung : IKonsolenNutzerErmittlung
     /// <summary>Meldet, warum die Sitzung nicht als Grundlage taugte.</summary>
     private void MeldeTokenFehler(QuellenAntwort token)
     {
-        // Negative codes come from the sources and this class. 5 and 1314 are Windows error codes
-        // for denied access and a missing privilege.
+        // Negative codes come from the sources and this class. ZugriffVerweigert and PrivilegFehlt
+        // are Windows error codes for denied access and a missing privilege.
         switch (token.Fehlercode)
         {
-            case -3:
-            case -2:
-            case -1:
+            case KonsolenNutzerFehler.OhneSid:
+            case KonsolenNutzerFehler.Namensuebersetzung:
+            case KonsolenNutzerFehler.Ausnahme:
                 var grund = token.Fehlercode switch
                 {
-                    -3 => "Token ohne Nutzer-SID",
-                    -2 => "Kontoname zur SID nicht übersetzbar",
+                    KonsolenNutzerFehler.OhneSid => "Token ohne Nutzer-SID",
+                    KonsolenNutzerFehler.Namensuebersetzung => "Kontoname zur SID nicht übersetzbar",
                     _ => "unerwartete Ausnahme"
                 };
 
@@ -396,11 +396,11 @@ public sealed class KonsolenNutzerErmittlung : IKonsolenNutzerErmittlung
                     "Konsolennutzer aus dem Sitzungstoken nicht bestimmbar ({Grund}); Rückfall auf WMI", grund);
                 break;
 
-            case 5:
-            case 1314:
+            case KonsolenNutzerFehler.ZugriffVerweigert:
+            case KonsolenNutzerFehler.PrivilegFehlt:
                 MeldeEinmal(token.Fehlercode, LogLevel.Warning, null,
                     "Sitzungstoken der Konsolensitzung nicht lesbar (Fehler {Fehlercode}: {Grund}); Konsolennutzer wird über WMI ermittelt, Anmeldenamen über 20 Zeichen bleiben dann unerkannt",
-                    token.Fehlercode, token.Fehlercode == 1314
+                    token.Fehlercode, token.Fehlercode == KonsolenNutzerFehler.PrivilegFehlt
                         ? "Prozess ohne SE_TCB, läuft nicht als SYSTEM"
                         : "Zugriff verweigert");
                 break;
