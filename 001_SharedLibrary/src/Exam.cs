@@ -240,8 +240,7 @@ namespace SharedLibrary
                                                 return x.FilesInDirectory.Select(f => f.TotalSize);
                                             }
                                         })
-                              .ToList()
-                              .Sum(x => x);
+                              .Sum();
 
         private DateTime _endDate;
         public DateTime EndDate
@@ -630,10 +629,10 @@ namespace SharedLibrary
         public DateTime LoginTime { get; set; } = DateTime.Now;
 
         /// <summary>
-        /// This default must equal NichtAngemeldet, which AbgabeHerunterladbar compares against to
-        /// detect a participant who has not logged in.
+        /// Defaults to NichtAngemeldet, which AbgabeHerunterladbar compares against to detect a
+        /// participant who has not logged in.
         /// </summary>
-        public string FullName { get; set; } = "nicht angemeldet";
+        public string FullName { get; set; } = NichtAngemeldet;
 
         public string UserName { get; set; } = string.Empty;
 
@@ -968,7 +967,7 @@ namespace SharedLibrary
         }
 
         /// <summary>
-        /// Must stay equal to FullName's default value.
+        /// FullName's default value.
         /// </summary>
         public const string NichtAngemeldet = "nicht angemeldet";
     }
