@@ -237,13 +237,13 @@ namespace SharedLibrary
 
                 // Groups are looked up by SID and then translated, because their account names
                 // differ with the system language.
-                FileSystemAccessRule systemRule = new(
+                FileSystemAccessRule adminRule = new(
                     new SecurityIdentifier("S-1-5-32-544").Translate(typeof(NTAccount)),
                     FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow);
-                security.AddAccessRule(systemRule);
+                security.AddAccessRule(adminRule);
 
                 FileSystemAccessRule usersRule = new(
                     new SecurityIdentifier("S-1-5-32-545").Translate(typeof(NTAccount)),
@@ -286,13 +286,13 @@ namespace SharedLibrary
                     security.RemoveAccessRuleAll(rule);
                 }
 
-                FileSystemAccessRule systemRule = new(
+                FileSystemAccessRule adminRule = new(
                     new SecurityIdentifier("S-1-5-32-544").Translate(typeof(NTAccount)),
                     FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow);
-                security.AddAccessRule(systemRule);
+                security.AddAccessRule(adminRule);
 
 
                 // ListDirectory shares its bit with ReadData and ExecuteFile with Traverse, so on
@@ -385,11 +385,11 @@ namespace SharedLibrary
                 }
 
 
-                FileSystemRights fca = FileSystemRights.FullControl;
+                FileSystemRights fullControl = FileSystemRights.FullControl;
                 InheritanceFlags inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
 
-                var systemRule = new FileSystemAccessRule(new SecurityIdentifier("S-1-5-18"), fca, inherit, PropagationFlags.None, AccessControlType.Allow);
-                var adminsRule = new FileSystemAccessRule(new SecurityIdentifier("S-1-5-32-544"), fca, inherit, PropagationFlags.None, AccessControlType.Allow);
+                var systemRule = new FileSystemAccessRule(new SecurityIdentifier("S-1-5-18"), fullControl, inherit, PropagationFlags.None, AccessControlType.Allow);
+                var adminsRule = new FileSystemAccessRule(new SecurityIdentifier("S-1-5-32-544"), fullControl, inherit, PropagationFlags.None, AccessControlType.Allow);
 
                 security.AddAccessRule(systemRule);
                 security.AddAccessRule(adminsRule);
@@ -399,7 +399,7 @@ namespace SharedLibrary
                 var currentUser = WindowsIdentity.GetCurrent().User;
                 if (currentUser != null)
                 {
-                    var creatorRule = new FileSystemAccessRule(currentUser, fca, inherit, PropagationFlags.None, AccessControlType.Allow);
+                    var creatorRule = new FileSystemAccessRule(currentUser, fullControl, inherit, PropagationFlags.None, AccessControlType.Allow);
                     security.AddAccessRule(creatorRule);
                 }
 
