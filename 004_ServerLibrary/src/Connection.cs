@@ -32,7 +32,7 @@ public class Connection : IConnection
         Transport = sslStream;
         Lifetime = new TcpConnectionLifetime(tcpClient);
         HeartbeatService = new HeartbeatService(Lifetime);
-        PacketReader = new PacketReader(Transport!);
+        PacketReader = new PacketReader(Transport);
     }
 
     /// <summary>
@@ -45,6 +45,6 @@ public class Connection : IConnection
         Transport = transport;
         Lifetime = lifetime;
         HeartbeatService = new HeartbeatService(Lifetime);
-        PacketReader = new PacketReader(Transport!);
+        PacketReader = new PacketReader(Transport);
     }
 }

@@ -105,7 +105,7 @@ public class Server : IServer
             
         string ip = "";
         if (client?.Client?.RemoteEndPoint is IPEndPoint endpoint)
-            {
+        {
             ip = endpoint.Address.ToString();
         }
 
@@ -151,13 +151,13 @@ public class Server : IServer
             }
 
             //extract client info from initial message
-            var pCName = initialData.Item1;
+            var pcName = initialData.Item1;
             var macAddress = initialData.Item2;
             var fullName = initialData.Item3;
             var connectionType = initialData.Item4;
             var clientVersion = initialData.Item5;
 
-            connection.PCName = pCName;
+            connection.PCName = pcName;
             connection.MacAddress = macAddress;
             connection.FullName = fullName;
             connection.ConnectionKind = connectionType;
@@ -169,7 +169,7 @@ public class Server : IServer
                 ["Mac"] = connection.MacAddress
             });
 
-            _logger.LogDebug("Client-Informationen empfangen: PC {PCName}, Benutzer {User}, Typ {Type}", pCName, fullName, connectionType);
+            _logger.LogDebug("Client-Informationen empfangen: PC {PCName}, Benutzer {User}, Typ {Type}", pcName, fullName, connectionType);
 
             // Optionaler integrierter Auth-Handshake (Windows Integrated Auth) fuer Console-Verbindungen.
             // Liegt hinter AuthenticateConsoleIdentity (Default off) und laeuft nach der Client-Info-Exchange.
@@ -189,7 +189,6 @@ public class Server : IServer
                 if (existing != null)
                 {
                     var existingId = existing.Value.Key;
-                    var existingConn = existing.Value.Value;
                     if (existingId != clientId)
                     {
                         _logger.LogInformation("Bestehende Verbindung gleicher MAC gefunden – alte Verbindung wird geschlossen");
@@ -273,13 +272,13 @@ public class Server : IServer
                 throw new Exception("Failed to receive basic information!");
             }
 
-            var pCName = initialData.Item1;
+            var pcName = initialData.Item1;
             var macAddress = initialData.Item2;
             var fullName = initialData.Item3;
             var connectionType = initialData.Item4;
             var clientVersion = initialData.Item5;
 
-            connection.PCName = pCName;
+            connection.PCName = pcName;
             connection.MacAddress = macAddress;
             connection.FullName = fullName;
             connection.ConnectionKind = connectionType;
@@ -291,7 +290,7 @@ public class Server : IServer
                 ["Mac"] = connection.MacAddress
             });
 
-            _logger.LogDebug("Pipe-Client-Informationen empfangen: PC {PCName}, Benutzer {User}, Typ {Type}", pCName, fullName, connectionType);
+            _logger.LogDebug("Pipe-Client-Informationen empfangen: PC {PCName}, Benutzer {User}, Typ {Type}", pcName, fullName, connectionType);
 
             if (_enforceSingleConnectionPerMac && !string.IsNullOrWhiteSpace(macAddress))
             {
@@ -299,8 +298,7 @@ public class Server : IServer
                 if (existing != null && existing.Value.Key != clientId)
                 {
                     _logger.LogInformation("Bestehende Verbindung gleicher MAC gefunden – alte Verbindung wird geschlossen");
-                    var existingKvp = existing.Value;
-                    CloseConnection(existingKvp.Key);
+                    CloseConnection(existing.Value.Key);
                 }
             }
 
