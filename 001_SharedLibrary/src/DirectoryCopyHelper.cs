@@ -65,7 +65,6 @@ namespace SharedLibrary
 
         // Kopiert eine Datei auf Ziel. Ohne Ueberschreiben wird eine vorhandene Zieldatei uebersprungen.
         private static async Task<bool> CopyFileAsync(bool overwrite, string source, string target, ILogger logger)
-
         {
             // Only the copy is inside this try. An exception from the verification below, such as
             // a file that has vanished, goes to the caller.

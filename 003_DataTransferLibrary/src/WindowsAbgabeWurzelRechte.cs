@@ -69,7 +69,7 @@ public sealed class WindowsAbgabeWurzelRechte : IAbgabeWurzelRechte
         // ERROR_ALREADY_EXISTS sends the path straight to repair. Any other error first creates
         // the folder without rules, and this create can throw.
         if (fehler != NativeMethods.ERROR_ALREADY_EXISTS)
-{
+        {
             // Ließ sich die Wurzel nicht mit Soll-Rechten anlegen, wird sie ohne angelegt
             // und die Rechte werden danach gesetzt.
             _logger.LogWarning("Abgabe-Wurzel {Ordner} ließ sich nicht mit Soll-Rechten anlegen (Fehler {Fehler}), lege sie ohne an und setze die Rechte danach", wurzel, fehler);
@@ -184,7 +184,7 @@ public sealed class WindowsAbgabeWurzelRechte : IAbgabeWurzelRechte
 
         RawSecurityDescriptor? sd = LiesBeschreibung(handle, NativeMethods.OWNER_SECURITY_INFORMATION | NativeMethods.DACL_SECURITY_INFORMATION);
         if (sd is null)
-{
+        {
             _logger.LogWarning("Abgabe-Wurzel {Ordner}: Rechte nicht lesbar (Fehler {Fehler}), unverändert gelassen", wurzel, Marshal.GetLastWin32Error());
             return AbgabeWurzelErgebnis.NichtGeaendert;
         }
