@@ -137,8 +137,7 @@ public class ZipChunker : IDisposable
         }
 
         // The size is taken after the archive is closed and is what GetZipSize reports.
-        var tempZipFileInfo = new FileInfo(_tempFilePath);
-        _zipSize = tempZipFileInfo.Length;
+        _zipSize = new FileInfo(_tempFilePath).Length;
         _isInitialized = true;
     }
 
@@ -177,16 +176,9 @@ public class ZipChunker : IDisposable
                     _logger?.LogWarning(
                         "Datei gesperrt, Wiederholung {Attempt}/{Max}: {File} ({Msg})",
                         versuch, maxVersuche, filePath, ex.Message);
-                    try
-                    {
-                        // Cancellation during the wait ends the whole run instead of counting the
-                        // file as failed.
-                        await Task.Delay(700, cancellationToken);
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        throw;
-                    }
+                    // Cancellation during the wait ends the whole run instead of counting the
+                    // file as failed.
+                    await Task.Delay(700, cancellationToken);
                 }
                 else
                 {
