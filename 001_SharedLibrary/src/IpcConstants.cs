@@ -16,7 +16,7 @@ public static class IpcConstants
             // A value that is only whitespace counts as unset, so the default pipe name is used.
             string? overridePipe = Environment.GetEnvironmentVariable("ROOMCONTROL_IPC_PIPE");
             if (!string.IsNullOrWhiteSpace(overridePipe))
-                return overridePipe!;
+                return overridePipe;
 
             return "RoomControl.LocalIPC";
         }

@@ -182,7 +182,7 @@ public class DataInfo : INotifyPropertyChanged
             if(dataInfo.TotalSize == 0)
                 return null;
 
-            // NEU: Nur laden wenn Option aktiviert
+            // Nur laden wenn Option aktiviert
             if (Options.LoadIconsForFiles)
             {
                 dataInfo.IconBitmapBytes = await Task.Run(() => GetCachedIconBitmapBytes(path), cancellationToken);
@@ -260,7 +260,7 @@ public class DataInfo : INotifyPropertyChanged
 
                     var current = Interlocked.Increment(ref processedFiles);
 
-                    // Progress reporting (wie gewünscht)
+                    // Progress reporting
                     if (current % 100 == 0)
                     {
                         ProgressChanged?.Invoke(this, new ProgressEventArgs
@@ -314,7 +314,7 @@ public class DataInfo : INotifyPropertyChanged
         }
     }
 
-    // 3. Icons im Cache verarbeiten (für Performance)
+    // Icons im Cache verarbeiten (für Performance)
     private static byte[] GetCachedIconBitmapBytes(string path)
     {
         if (!Options.UseCachedIcons)
