@@ -28,11 +28,8 @@ namespace SharedLibrary
                     }
 
                     // Symlinks überspringen.
-                    if (SichereDateiAufzaehlung.IstLink(file))
-                    {
-                        logger.LogWarning("Übersprungen: {Datei} ist ein Link und keine echte Datei.", file);
+                    if (UeberspringeLink(file, false, logger))
                         continue;
-                    }
 
                     string filePath = Path.Combine(target, Path.GetFileName(file));
                     if (!await CopyFileAsync(overwrite, file, filePath, logger))
@@ -42,11 +39,8 @@ namespace SharedLibrary
                 foreach (string directory in Directory.GetDirectories(source))
                 {
                     // Junctions/Symlinks auf Verzeichnisebene überspringen.
-                    if (SichereDateiAufzaehlung.IstLink(directory))
-                    {
-                        logger.LogWarning("Übersprungen: {Ordner} ist eine Verzeichnisverbindung und kein echter Ordner.", directory);
+                    if (UeberspringeLink(directory, true, logger))
                         continue;
-                    }
 
                     string newDirectoryPath = Path.Combine(target, Path.GetFileName(directory));
                     if (!await CopyDirectoryAsync(overwrite, directory, newDirectoryPath, logger))
@@ -119,11 +113,8 @@ namespace SharedLibrary
                 {
                     if (ShouldIgnoreFile(file)) continue;
                     // Links in der Quelle werden nicht verfolgt, wie in CopyDirectoryAsync.
-                    if (SichereDateiAufzaehlung.IstLink(file))
-                    {
-                        logger.LogWarning("Übersprungen: {Datei} ist ein Link und keine echte Datei.", file);
+                    if (UeberspringeLink(file, false, logger))
                         continue;
-                    }
                     string ziel = Path.Combine(target, Path.GetFileName(file));
                     try
                     {
@@ -149,11 +140,8 @@ namespace SharedLibrary
                 {
                     // Junctions/Symlinks der Quelle werden nicht betreten, sonst kaeme fremder Inhalt
                     // mit und ein Link auf einen Vorfahren liefe endlos.
-                    if (SichereDateiAufzaehlung.IstLink(directory))
-                    {
-                        logger.LogWarning("Übersprungen: {Ordner} ist eine Verzeichnisverbindung und kein echter Ordner.", directory);
+                    if (UeberspringeLink(directory, true, logger))
                         continue;
-                    }
                     string ziel = Path.Combine(target, Path.GetFileName(directory));
                     // A target folder that is a reparse point is not written through and counts as
                     // an error.
@@ -175,6 +163,18 @@ namespace SharedLibrary
                 fehler++;
             }
             return new KopierErgebnis(kopiert, vorhanden, fehler);
+        }
+
+        // Wahr, wenn der Eintrag der Quelle ein Link ist; er wird dann mit einer Warnung übersprungen.
+        private static bool UeberspringeLink(string pfad, bool istOrdner, ILogger logger)
+        {
+            if (!SichereDateiAufzaehlung.IstLink(pfad))
+                return false;
+            if (istOrdner)
+                logger.LogWarning("Übersprungen: {Ordner} ist eine Verzeichnisverbindung und kein echter Ordner.", pfad);
+            else
+                logger.LogWarning("Übersprungen: {Datei} ist ein Link und keine echte Datei.", pfad);
+            return true;
         }
 
         private static bool ShouldIgnoreFile(string filePath)
